@@ -44,6 +44,74 @@ namespace Plonk {
     private Microsoft.DirectX.DirectSound.Device audio;
     private SecondaryBuffer wallSound, paddleSound;
 
+    public Game() {
+      Text = "Plonk";
+      ClientSize = new Size(640, 480);
+      SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.Opaque, true); // Direct3D paints
+      rotationAxis = new Vector3(1, 1, 0);
+      fieldOfView = (float)Math.PI / 4;
+      ballPosition = new Vector2(-0.5f, 0);
+      ballVelocity = new Vector2(0.8f, 0.6f);
+      paddlePosition = oldPaddlePosition = new Vector2(1, 0);
+
+      // timing
+      useHighResTimer = QueryPerformanceFrequency(ref timerFreq) != 0;
+      if (useHighResTimer) QueryPerformanceCounter(ref oldTimerCount);
+      else oldTime = DateTime.Now;
+
+      // Direct3D device, scene elements
+      PresentParameters presentParams = new PresentParameters();
+      presentParams.Windowed = true;
+      presentParams.SwapEffect = SwapEffect.Discard;
+      presentParams.EnableAutoDepthStencil = true;
+      presentParams.AutoDepthStencilFormat = DepthFormat.D16;
+      device = new Microsoft.DirectX.Direct3D.Device(0, DeviceType.Hardware, this, CreateFlags.SoftwareVertexProcessing, presentParams);
+      device.DeviceReset += new EventHandler(reset);
+      reset(device, null);
+      wallHorizontal = Mesh.Box(device, 2.2f, 0.1f, depth);
+      wallVertical = Mesh.Box(device, 0.1f, 2, depth);
+      paddle = Mesh.Box(device, width, paddleHeight, depth);
+      ball = Mesh.Sphere(device, ballRadius, 24, 24);
+      wallMaterial = material(Color.SteelBlue);
+      paddleMaterial = material(Color.Orange);
+      ballMaterial = material(Color.White);
+      ballTexture = TextureLoader.FromFile(device, "ball.png");
+
+      // input devices: the first force-feedback joystick, else the mouse
+      foreach (DeviceInstance instance in Manager.GetDevices(DeviceClass.GameControl, EnumDevicesFlags.AttachedOnly | EnumDevicesFlags.ForceFeedback)) {
+        input = new Microsoft.DirectX.DirectInput.Device(instance.InstanceGuid);
+        input.SetDataFormat(DeviceDataFormat.Joystick);
+        input.Properties.SetRange(ParameterHow.ByDevice, 0, new InputRange(-10000, 10000));
+        useFFJoystick = true;
+        break;
+      }
+      if (!useFFJoystick) {
+        input = new Microsoft.DirectX.DirectInput.Device(SystemGuid.Mouse);
+        input.SetDataFormat(DeviceDataFormat.Mouse);
+      }
+      input.SetCooperativeLevel(this, CooperativeLevelFlags.Exclusive | CooperativeLevelFlags.Foreground);
+      if (useFFJoystick) { // constant force, direction set on each paddle hit
+        forceEffect = new Microsoft.DirectX.DirectInput.Effect();
+        forceEffect.Flags = EffectFlags.Polar | EffectFlags.ObjectOffsets;
+        forceEffect.Duration = 200000; // microseconds
+        forceEffect.Constant.Magnitude = 10000;
+        forceEffect.SetAxes(new int[] { (int)JoystickOffset.X, (int)JoystickOffset.Y });
+        forceEffect.SetDirection(new int[2]);
+        forceEffectObject = new EffectObject(EffectGuid.ConstantForce, forceEffect, input);
+      }
+
+      // sound buffers
+      audio = new Microsoft.DirectX.DirectSound.Device();
+      audio.SetCooperativeLevel(this, CooperativeLevel.Priority);
+      wallSound = new SecondaryBuffer("wall.wav", audio);
+      paddleSound = new SecondaryBuffer("paddle.wav", audio);
+    }
+    private static Material material(Color color) {
+      Material m = new Material();
+      m.Diffuse = m.Ambient = color;
+      return m;
+    }
+
     // message queue inspection to find out when to render //
     public static void Main() {
       try { (new Game()).Run(); }
