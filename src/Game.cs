@@ -319,10 +319,10 @@ namespace Plonk {
     private void drawShadows() {
       device.RenderState.AlphaBlendEnable = true;
       device.RenderState.BlendOperation = BlendOperation.Add;
-      device.RenderState.SourceBlend = Blend.One;
-      // With a source factor of One and an inverse blend factor destination, a near shadow (dark
-      // factor) keeps little of the surface colour behind it, and a far one keeps less.
-      device.RenderState.DestinationBlend = Blend.InvBlendFactor;
+      device.RenderState.SourceBlend = Blend.Zero;
+      // With a source factor of Zero and a blend factor destination, the surface colour is scaled by
+      // the gray level: a near shadow (dark factor) keeps little of it, and a far one keeps all.
+      device.RenderState.DestinationBlend = Blend.BlendFactor;
       // Floor and ceiling shadows appear only while the ball is still between the side walls.
       if (ballPosition.X < 0.9f) {
         drawSingleShadow(1 + ballPosition.Y, new Vector4(0, -1, 0, 0), new Plane(0, -1, 0, -0.99f));

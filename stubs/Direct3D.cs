@@ -12,7 +12,7 @@ namespace Microsoft.DirectX.Direct3D {
   public enum LightType { Directional }
   [Flags] public enum ClearFlags { Target = 1, ZBuffer = 2 }
   public enum BlendOperation { Add }
-  public enum Blend { One, InvBlendFactor }
+  public enum Blend { Zero, BlendFactor }
 
   public class PresentParameters {
     public bool Windowed, EnableAutoDepthStencil;
