@@ -246,9 +246,9 @@ namespace Plonk {
           if (forceDirection < 0) forceDirection += 360;
           // DirectInput directions are in hundredths of a degree, so 90 degrees becomes 9000.
           forceEffect.SetDirection(new int[] { (int)(forceDirection * 100), 0 });
-          // Gain grows by 5000 per unit of relative speed; the Min caps the product at
-          // int.MaxValue before the cast.
-          forceEffect.Gain = (int)Math.Min(5000 * force.Length(), int.MaxValue);
+          // Gain grows by 5000 per unit of relative speed; the Min caps it at DirectInput's
+          // maximum of 10000.
+          forceEffect.Gain = (int)Math.Min(5000 * force.Length(), 10000);
           forceEffectObject.SetParameters(forceEffect, EffectParameterFlags.Direction | EffectParameterFlags.Gain);
           forceEffectObject.Start(1);
         }

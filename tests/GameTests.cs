@@ -120,6 +120,8 @@ public class GameTests {
         object effect = my(game, "forceEffect");
         Assert.Equal(27000, ((int[])my(effect, "direction"))[0]);
         Assert.Equal(5000, my(effect, "Gain"));
+        ball(game, 0.45f, 0.5f, 3, 0); // relative speed 3: gain at DirectInput's maximum
+        Assert.Equal(10000, my(effect, "Gain"));
       }
     }
     finally { Environment.SetEnvironmentVariable("DIRECTINPUT_JOYSTICK", null); }
