@@ -68,8 +68,8 @@ namespace Plonk {
       device = new Microsoft.DirectX.Direct3D.Device(0, DeviceType.Hardware, this, CreateFlags.SoftwareVertexProcessing, presentParams);
       device.DeviceReset += new EventHandler(reset);
       reset(device, null);
-      wallHorizontal = Mesh.Box(device, 2.2f, 0.1f, depth);
-      wallVertical = Mesh.Box(device, 0.1f, 2, depth);
+      wallHorizontal = Mesh.Box(device, 2.2f, width, depth);
+      wallVertical = Mesh.Box(device, width, 2, depth);
       paddle = Mesh.Box(device, width, paddleHeight, depth);
       ball = Mesh.Sphere(device, ballRadius, 24, 24);
       wallMaterial = material(Color.SteelBlue);
